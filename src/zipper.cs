@@ -46,7 +46,7 @@ internal class zipper
     }
     else
     {
-      File.Copy(Properties.Settings.Default.rp + "\\" + lastObfus, this.path + "\\temp\\" + lastObfus);
+      File.Copy(Properties.Settings.Default.rp + "\\" + lastObfus, this.path + "\\temp\\" + lastObfus, true);
       this.CopyAll(new DirectoryInfo(this.path + "\\obfuscated\\davinciconfig\\assets\\images\\common"), new DirectoryInfo(this.path + "\\temp\\obfus\\davinciconfig\\assets\\images\\common"));
       this.CopyAll(new DirectoryInfo(this.path + "\\obfuscated\\sounds"), new DirectoryInfo(this.path + "\\temp\\obfus\\sounds"));
       string str = "flattened-config.xml";

@@ -1,5 +1,4 @@
 using ICSharpCode.SharpZipLib.Zip;
-using ongLoader;
 using System;
 using System.Diagnostics;
 using System.IO;

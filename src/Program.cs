@@ -19,12 +19,20 @@ namespace ongLoader
       }
       BasicConfigurator.Configure();
       string room = args[0];
-      Properties.Settings.Default.rp = room;
-      Properties.Settings.Default.obf = room + "\\" + modder.AutoDetectObfusc(room);
+      UseRoom(room);
       modder m = new modder(Application.StartupPath, "flattened-config.xml");
       m.GenMod(room);
       m.StartClient(room, args.Length > 1 ? args[1] : null);
       return 0;
+    }
+
+    /// <summary>
+    /// Points the settings that zipper.Merge reads at the room and its newest obfuscated jar.
+    /// </summary>
+    internal static void UseRoom(string room)
+    {
+      Properties.Settings.Default.rp = room;
+      Properties.Settings.Default.obf = room + "\\" + modder.AutoDetectObfusc(room);
     }
   }
 }

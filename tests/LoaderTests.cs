@@ -50,13 +50,6 @@ namespace ongLoader.Tests
       return install;
     }
 
-    private static void UseRoom(string room)
-    {
-      // As the start does.
-      Properties.Settings.Default.rp = room;
-      Properties.Settings.Default.obf = room + "\\" + modder.AutoDetectObfusc(room);
-    }
-
     private static byte[] Entry(Stream archive, string name)
     {
       using (ZipFile zip = new ZipFile(archive))
@@ -78,7 +71,7 @@ namespace ongLoader.Tests
       string room = MakeRoom("genmod");
       string install = MakeInstall("<config><table id=\"main\" color=\"0xff8000\"/></config>");
       File.WriteAllText(Path.Combine(install, "resource", "table.properties"), "table.font=Tahoma");
-      UseRoom(room);
+      Program.UseRoom(room);
       modder m = new modder(install, "flattened-config.xml");
       m.GenMod(room);
 
@@ -158,7 +151,7 @@ namespace ongLoader.Tests
         "</config>");
       string room = NewFolder("merge");
       File.WriteAllText(Path.Combine(room, "jpc5_obfuscated_1.jar"), "");
-      UseRoom(room);
+      Program.UseRoom(room);
       new zipper(install, "flattened-config.xml").Merge("jpc5_obfuscated_1.jar");
 
       XmlDocument merged = new XmlDocument();

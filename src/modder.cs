@@ -2,6 +2,8 @@ using log4net;
 using System;
 using System.IO;
 using System.Diagnostics;
+using System.Globalization;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Windows.Forms;
@@ -85,7 +87,7 @@ namespace ongLoader
       // Creating the file first truncates any earlier script.
       FileStream fGre = File.Create(roomPath + "\\starton.bat");
       fGre.Close();
-      StreamWriter SW = new StreamWriter(roomPath + "\\starton.bat", false);
+      StreamWriter SW = new StreamWriter(roomPath + "\\starton.bat", false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
       SW.WriteLine(setPath);
       SW.WriteLine(setJava);
       SW.WriteLine(firstPart + startFile + secondPart + lastObfusc + thirdPart);

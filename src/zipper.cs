@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -151,8 +152,8 @@ internal class zipper
           string path = javePath + "\\jar.bat";
           string str1 = "jar cvf \"" + this.path + "\\temp\\resources.jar\" -C \"" + this.path + "\\temp\\res\" .";
           string str2 = "jar uf \"" + this.path + "\\temp\\" + latestObfus + "\" -C \"" + this.path + "\\temp\\obfus\" .";
-          // Only the resources line is checked; because the batch file is written in the system
-          // code page, chars above 255 in the path would not survive.
+          // Only the resources line is checked; the batch file is written in the console's (OEM)
+          // code page, which cmd reads it in, so chars above 255 in the path would not survive.
           if (this.ContainsUnicodeCharacter(str1))
           {
             // On this branch the temp folder is deleted and no jar is built.
@@ -160,7 +161,7 @@ internal class zipper
             Directory.Delete(this.path + "\\temp\\", true);
             return;
           }
-          StreamWriter streamWriter = new StreamWriter(path, false);
+          StreamWriter streamWriter = new StreamWriter(path, false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
           streamWriter.WriteLine(str1);
           streamWriter.WriteLine(str2);
           streamWriter.Close();

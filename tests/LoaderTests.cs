@@ -1,6 +1,7 @@
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -41,7 +42,8 @@ namespace ongLoader.Tests
 
     private static string MakeInstall(string customConfig)
     {
-      string install = NewFolder("install");
+      // An accented letter, as a user's folder may have, must reach the jar tool through jar.bat.
+      string install = NewFolder("instàll");
       Directory.CreateDirectory(Path.Combine(install, "resource"));
       Directory.CreateDirectory(Path.Combine(install, "obfuscated", "davinciconfig", "assets", "images", "common"));
       Directory.CreateDirectory(Path.Combine(install, "obfuscated", "sounds"));
@@ -91,18 +93,19 @@ namespace ongLoader.Tests
     public void StartClientWritesStartonAndStartsTheClient()
     {
       string room = MakeRoom("startclient");
-      new modder(NewFolder("install"), "flattened-config.xml").StartClient(room, "My \"Room\" 100%");
+      new modder(NewFolder("install"), "flattened-config.xml").StartClient(room, "Café \"Room\" 100%");
 
-      string starton = File.ReadAllText(Path.Combine(room, "starton.bat"));
+      string starton = File.ReadAllText(Path.Combine(room, "starton.bat"), Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
       Assert.Contains("start \"\" \"client.exe\" -classpath ", starton);
       Assert.Contains(";jpc5_obfuscated_4200.jar;resources.jar;", starton);
-      Assert.Contains("-brand \"My Room 100 modded by OngLoader\"", starton);
+      Assert.Contains("-brand \"Café Room 100 modded by OngLoader\"", starton);
       string log = Path.Combine(room, "client.log");
       for (int i = 0; i < 50 && !File.Exists(log); i++)
       {
         Thread.Sleep(100);
       }
       Assert.Contains(";jpc5_obfuscated_4200.jar;resources.jar;swt.jar -classname", File.ReadAllText(log));
+      Assert.Contains("-brand Café Room 100 modded by OngLoader", File.ReadAllText(log));
     }
 
     [Fact]

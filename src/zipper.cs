@@ -103,7 +103,7 @@ internal class zipper
     this.CopyAll(new DirectoryInfo(this.path + "\\resource"), new DirectoryInfo(this.path + "\\temp\\res\\conf"));
     try
     {
-      this.CreatZip(this.path + "\\temp\\res\\config.zip", this.path + "\\temp\\res\\conf\\");
+      this.CreateZip(this.path + "\\temp\\res\\config.zip", this.path + "\\temp\\res\\conf\\");
     }
     catch (Exception ex)
     {
@@ -129,8 +129,8 @@ internal class zipper
       }
       this.Merge(latestObfus);
       zipper.logger.Info("create new zip");
-      string javePath = this.FindJavePath();
-      if (javePath == "")
+      string javaPath = this.FindJavaPath();
+      if (javaPath == "")
       {
         zipper.logger.Warn("error javapath not found");
       }
@@ -140,7 +140,7 @@ internal class zipper
         {
           // jar.exe is copied beside java.dll so the batch file, run from that folder, can call it
           // by name.
-          File.Copy(this.path + "\\jar.exe", javePath + "\\jar.exe", true);
+          File.Copy(this.path + "\\jar.exe", javaPath + "\\jar.exe", true);
         }
         catch (Exception ex)
         {
@@ -149,7 +149,7 @@ internal class zipper
         }
         try
         {
-          string path = javePath + "\\jar.bat";
+          string path = javaPath + "\\jar.bat";
           string str1 = "jar cvf \"" + this.path + "\\temp\\resources.jar\" -C \"" + this.path + "\\temp\\res\" .";
           string str2 = "jar uf \"" + this.path + "\\temp\\" + latestObfus + "\" -C \"" + this.path + "\\temp\\obfus\" .";
           // Only the resources line is checked; the batch file is written in the console's (OEM)
@@ -177,7 +177,7 @@ internal class zipper
         process.StartInfo.FileName = "jar.bat";
         process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
         process.StartInfo.ErrorDialog = false;
-        process.StartInfo.WorkingDirectory = javePath;
+        process.StartInfo.WorkingDirectory = javaPath;
         zipper.logger.Info("java working dir " + process.StartInfo.WorkingDirectory);
         process.Start();
         // Waits so the jars are complete before the caller goes on; the exit code is not checked.
@@ -273,7 +273,7 @@ internal class zipper
     return fromEncoding.GetString(Encoding.Convert(fromEncoding, toEncoding, fromEncoding.GetBytes(text)));
   }
 
-  private string FindJavePath()
+  private string FindJavaPath()
   {
     return zipper.FindJavaPath(this.roomPath);
   }
@@ -324,7 +324,7 @@ internal class zipper
     return strArray;
   }
 
-  private void CreatZip(string zipname, string folder)
+  private void CreateZip(string zipname, string folder)
   {
     new FastZip()
     {

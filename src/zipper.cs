@@ -50,49 +50,48 @@ internal class zipper
       File.Copy(Properties.Settings.Default.rp + "\\" + lastObfus, this.path + "\\temp\\" + lastObfus, true);
       this.CopyAll(new DirectoryInfo(this.path + "\\obfuscated\\davinciconfig\\assets\\images\\common"), new DirectoryInfo(this.path + "\\temp\\obfus\\davinciconfig\\assets\\images\\common"));
       this.CopyAll(new DirectoryInfo(this.path + "\\obfuscated\\sounds"), new DirectoryInfo(this.path + "\\temp\\obfus\\sounds"));
-      string str = "flattened-config.xml";
-      XmlDocument xmlDocument1 = new XmlDocument();
-      xmlDocument1.Load(this.path + "\\obfuscated\\davinciconfig\\" + str);
-      XmlDocument xmlDocument2 = new XmlDocument();
-      xmlDocument2.Load(this.path + "\\temp\\obfus\\davinciconfig\\" + str);
+      string configName = "flattened-config.xml";
+      XmlDocument customConfig = new XmlDocument();
+      customConfig.Load(this.path + "\\obfuscated\\davinciconfig\\" + configName);
+      XmlDocument extractedConfig = new XmlDocument();
+      extractedConfig.Load(this.path + "\\temp\\obfus\\davinciconfig\\" + configName);
       // Every element of the extracted config is visited, but only those with an id attribute are
       // merged from the custom copy.
-      XmlNodeList xmlNodeList = xmlDocument2.SelectNodes("//*");
-      foreach (XmlNode node in xmlNodeList)
+      foreach (XmlNode node in extractedConfig.SelectNodes("//*"))
       {
         if (node.Attributes.Count > 0 && node.Attributes["id"] != null)
         {
           // The path keys each level by its id when present, so a node matches only the custom
           // node with the same ids all the way up to the config root.
           string xpath = this.GetXPath(node, "");
-          XmlNodeList xmlNodeList1 = xmlDocument1.SelectNodes(xpath);
-          if (xmlNodeList1 != null && xmlNodeList1.Count > 0)
+          XmlNodeList customNodes = customConfig.SelectNodes(xpath);
+          if (customNodes != null && customNodes.Count > 0)
           {
             foreach (XmlAttribute attribute in node.Attributes)
             {
               // Attributes present in both copies take the custom value; the id itself is never
               // overwritten.
-              if (attribute.Name != "id" && xmlNodeList1[0].Attributes.GetNamedItem(attribute.Name) != null)
-                node.Attributes[attribute.Name].Value = xmlNodeList1[0].Attributes[attribute.Name].Value;
+              if (attribute.Name != "id" && customNodes[0].Attributes.GetNamedItem(attribute.Name) != null)
+                node.Attributes[attribute.Name].Value = customNodes[0].Attributes[attribute.Name].Value;
             }
             // New attributes are looked for only when the custom node has more attributes than the
             // extracted one, so a custom node with an equal or smaller count adds nothing even if
             // the names differ.
-            if (node.Attributes.Count < xmlNodeList1[0].Attributes.Count)
+            if (node.Attributes.Count < customNodes[0].Attributes.Count)
             {
               // Appending inside this loop is fine because AddedAttr has already copied the names
               // into a separate list.
-              foreach (string str1 in this.AddedAttr(node.Attributes, xmlNodeList1[0].Attributes))
+              foreach (string name in this.AddedAttr(node.Attributes, customNodes[0].Attributes))
               {
-                XmlAttribute attribute = node.OwnerDocument.CreateAttribute(str1);
-                attribute.Value = xmlNodeList1[0].Attributes[str1].Value;
+                XmlAttribute attribute = node.OwnerDocument.CreateAttribute(name);
+                attribute.Value = customNodes[0].Attributes[name].Value;
                 node.Attributes.Append(attribute);
               }
             }
           }
         }
       }
-      xmlDocument2.Save(this.path + "\\temp\\obfus\\davinciconfig\\flattened-config.xml");
+      extractedConfig.Save(this.path + "\\temp\\obfus\\davinciconfig\\flattened-config.xml");
     }
   }
 

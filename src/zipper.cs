@@ -148,21 +148,21 @@ internal class zipper
         }
         try
         {
-          string path = javaPath + "\\jar.bat";
-          string str1 = "jar cvf \"" + this.path + "\\temp\\resources.jar\" -C \"" + this.path + "\\temp\\res\" .";
-          string str2 = "jar uf \"" + this.path + "\\temp\\" + latestObfus + "\" -C \"" + this.path + "\\temp\\obfus\" .";
+          string batPath = javaPath + "\\jar.bat";
+          string resourcesCommand = "jar cvf \"" + this.path + "\\temp\\resources.jar\" -C \"" + this.path + "\\temp\\res\" .";
+          string obfuscatedCommand = "jar uf \"" + this.path + "\\temp\\" + latestObfus + "\" -C \"" + this.path + "\\temp\\obfus\" .";
           // Only the resources line is checked; the batch file is written in the console's (OEM)
           // code page, which cmd reads it in, so chars above 255 in the path would not survive.
-          if (this.ContainsUnicodeCharacter(str1))
+          if (this.ContainsUnicodeCharacter(resourcesCommand))
           {
             // On this branch the temp folder is deleted and no jar is built.
             MessageBox.Show("Mod not generated!!! You need to change installation folder to folder without unicode chars(ex c:\\poker\\ongLoader or d:\\OngLoader)", "Error");
             Directory.Delete(this.path + "\\temp\\", true);
             return;
           }
-          StreamWriter streamWriter = new StreamWriter(path, false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
-          streamWriter.WriteLine(str1);
-          streamWriter.WriteLine(str2);
+          StreamWriter streamWriter = new StreamWriter(batPath, false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+          streamWriter.WriteLine(resourcesCommand);
+          streamWriter.WriteLine(obfuscatedCommand);
           streamWriter.Close();
         }
         catch (Exception ex)

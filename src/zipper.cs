@@ -291,16 +291,15 @@ internal class zipper
 
   private void CopyAll(DirectoryInfo source, DirectoryInfo target)
   {
-    // CreateDirectory on target1 already makes subfolders, so this check matters only for the top
-    // call.
+    // CreateSubdirectory already makes each subfolder, so this check matters only for the top call.
     if (!Directory.Exists(target.FullName))
       Directory.CreateDirectory(target.FullName);
     foreach (FileInfo file in source.GetFiles())
       file.CopyTo(Path.Combine(target.ToString(), file.Name), true);
     foreach (DirectoryInfo directory in source.GetDirectories())
     {
-      DirectoryInfo target1 = target.CreateSubdirectory(directory.Name);
-      this.CopyAll(directory, target1);
+      DirectoryInfo subdirectory = target.CreateSubdirectory(directory.Name);
+      this.CopyAll(directory, subdirectory);
     }
   }
 
@@ -348,9 +347,9 @@ internal class zipper
       zipOutputStream.UseZip64 = UseZip64.Off;
       entry.Size = fileInfo.Length;
       zipOutputStream.PutNextEntry(entry);
-      byte[] numArray = new byte[4096];
-      using (FileStream fileStream1 = File.OpenRead(files[index]))
-        StreamUtils.Copy(fileStream1, zipOutputStream, numArray);
+      byte[] buffer = new byte[4096];
+      using (FileStream input = File.OpenRead(files[index]))
+        StreamUtils.Copy(input, zipOutputStream, buffer);
       zipOutputStream.CloseEntry();
     }
     zipOutputStream.IsStreamOwner = true;
@@ -365,17 +364,17 @@ internal class zipper
       FileStream baseStream = File.OpenRead(name);
       zipFile = new ZipFile(baseStream);
       ZipEntry entry = zipFile.GetEntry(fileName);
-      string name1 = entry.Name;
-      byte[] numArray = new byte[4096];
+      string entryName = entry.Name;
+      byte[] buffer = new byte[4096];
       Stream inputStream = zipFile.GetInputStream(entry);
       // Only the file name of the entry is kept, so the file lands directly in output with no
       // folders.
-      string path = Path.Combine(output, new FileInfo(name1).Name);
+      string path = Path.Combine(output, new FileInfo(entryName).Name);
       string directoryName = Path.GetDirectoryName(path);
       if (directoryName.Length > 0)
         Directory.CreateDirectory(directoryName);
       using (FileStream fileStream = File.Create(path))
-        StreamUtils.Copy(inputStream, fileStream, numArray);
+        StreamUtils.Copy(inputStream, fileStream, buffer);
     }
     catch (Exception ex)
     {
@@ -402,15 +401,15 @@ internal class zipper
       FileStream baseStream = File.OpenRead(name);
       zipFile = new ZipFile(baseStream);
       ZipEntry entry = zipFile.GetEntry("davinciconfig/flattened-config.xml");
-      string name1 = entry.Name;
-      byte[] numArray = new byte[4096];
+      string entryName = entry.Name;
+      byte[] buffer = new byte[4096];
       Stream inputStream = zipFile.GetInputStream(entry);
-      string path = Path.Combine(output, new FileInfo(name1).Name);
+      string path = Path.Combine(output, new FileInfo(entryName).Name);
       string directoryName = Path.GetDirectoryName(path);
       if (directoryName.Length > 0)
         Directory.CreateDirectory(directoryName);
       using (FileStream fileStream = File.Create(path))
-        StreamUtils.Copy(inputStream, fileStream, numArray);
+        StreamUtils.Copy(inputStream, fileStream, buffer);
     }
     catch
     {
@@ -447,13 +446,13 @@ internal class zipper
             zipper.logger.Warn("skipping entry outside output folder " + name);
             continue;
           }
-          byte[] numArray = new byte[4096];
+          byte[] buffer = new byte[4096];
           Stream inputStream = zipFile.GetInputStream(zipEntry);
           string directoryName = Path.GetDirectoryName(path);
           if (directoryName.Length > 0)
             Directory.CreateDirectory(directoryName);
           using (FileStream fileStream = File.Create(path))
-            StreamUtils.Copy(inputStream, fileStream, numArray);
+            StreamUtils.Copy(inputStream, fileStream, buffer);
         }
       }
     }
@@ -494,13 +493,13 @@ internal class zipper
             zipper.logger.Warn("skipping entry outside output folder " + name);
             continue;
           }
-          byte[] numArray = new byte[4096];
+          byte[] buffer = new byte[4096];
           Stream inputStream = zipFile.GetInputStream(zipEntry);
           string directoryName = Path.GetDirectoryName(path);
           if (directoryName.Length > 0)
             Directory.CreateDirectory(directoryName);
           using (FileStream fileStream = File.Create(path))
-            StreamUtils.Copy(inputStream, fileStream, numArray);
+            StreamUtils.Copy(inputStream, fileStream, buffer);
         }
       }
     }

@@ -44,7 +44,7 @@ namespace ongLoader
         string sourceFile = path + "\\temp\\resources.jar";
         // The built jar replaces the client's resources.jar; if there was no build, the client's
         // copy stays.
-        string destinationFile = roomPath + "\\" + "resources.jar"; ;
+        string destinationFile = roomPath + "\\" + "resources.jar";
         File.Copy(sourceFile, destinationFile, true);
       }
       logger.Info("copy new jar if it's exists");
@@ -53,7 +53,7 @@ namespace ongLoader
       if (File.Exists(path + "\\temp\\" + lastObfusc))
       {
         string sourceFile = path + "\\temp\\" + lastObfusc;
-        string destinationFile = roomPath + "\\" + lastObfusc; ;
+        string destinationFile = roomPath + "\\" + lastObfusc;
         File.Copy(sourceFile, destinationFile, true);
       }
 
@@ -85,8 +85,8 @@ namespace ongLoader
       string thirdPart = ";resources.jar;swt.jar -classname testdriver.application.PokerFrame -dir . -lang en -brand \"" + brandName + " modded by OngLoader\" ";
 
       // Creating the file first truncates any earlier script.
-      FileStream fGre = File.Create(roomPath + "\\starton.bat");
-      fGre.Close();
+      FileStream script = File.Create(roomPath + "\\starton.bat");
+      script.Close();
       StreamWriter SW = new StreamWriter(roomPath + "\\starton.bat", false, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
       SW.WriteLine(setPath);
       SW.WriteLine(setJava);
